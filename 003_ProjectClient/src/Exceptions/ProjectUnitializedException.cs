@@ -1,0 +1,8 @@
+using System;
+
+namespace Project.Client.Exceptions
+{
+    public class ProjectUnitializedException : Exception
+    {
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+using CyroRix.WPF.CustomControls;
+
+
+namespace Project.Client.WPF
+{
+    public partial class UpdateDetected : Window
+    {
+        public string UpdateURL, UpdateVersion;
+
+        public UpdateDetected()
+        {
+            InitializeComponent();
+        }
+
+        public static readonly DependencyProperty ChangelogProperty =
+            DependencyProperty.Register("Changelog", typeof(string), typeof(UpdateDetected), new UIPropertyMetadata(String.Empty));
+        public string Changelog
+        {
+            get { return (string) GetValue(ChangelogProperty); }
+            set { SetValue(ChangelogProperty, value); }
+        }
+
+
+        private void CommandBinding_Download_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = true;
+        }
+
+        private void CommandBinding_Download_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            var dialogMessage = string.Format("Downloading Update {0}...", UpdateVersion);
+            ProgressDialog.Execute(this, DownloadUpdateFile, dialogMessage, dialogMessage, true);
+            DialogResult = true;
+
+            e.Handled = true;
+        }
+
+        private void DownloadUpdateFile(object obj, DoWorkEventArgs e)
+        {
+            var backgroundWorker = obj as BackgroundWorker;
+
+            var fileName = Path.GetFileName(UpdateURL);
+            var qstnMarkPos = fileName.IndexOf('?');
+            if (qstnMarkPos != -1)
+                fileName = fileName.Substring(0, qstnMarkPos);
+
+            var path = Path.Combine(Path.GetTempPath(), fileName);
+            var fileNameWithoutExt = Uri.UnescapeDataString(Path.GetFileNameWithoutExtension(fileName));
+            var fileExt = Path.GetExtension(fileName);
+
+            var i = 1;
+            while (File.Exists(path))
+                path = Path.Combine(Path.GetTempPath(), fileNameWithoutExt + "(" + (i++) + ")" + fileExt);
+
+            backgroundWorker.ReportProgress(0);
+
+            const int bufferSize = 32768;
+            var buffer = new byte[bufferSize];
+
+            var webRequest = WebRequest.Create(UpdateURL);
+            using (var responseStream = webRequest.GetResponse())
+            using (var httpStream = responseStream.GetResponseStream())
+            using (var fileStream = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
+            {
+                int readBytesCount;
+                while ((readBytesCount = httpStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    fileStream.Write(buffer, 0, readBytesCount);
+                    var percentage = (int) Math.Ceiling((float)fileStream.Length/(float) responseStream.ContentLength*100);
+                    backgroundWorker.ReportProgress(percentage);
+                }
+            }
+            Process.Start("explorer.exe", "/select," + path);
+        }
+    }
+}
