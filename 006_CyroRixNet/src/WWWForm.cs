@@ -255,7 +255,7 @@ namespace CyroRix.Net {
 								ContentDisposition cd = new ContentDisposition(contentDisposition);
 								// Only the file name part is kept, dropping any directory in the
 								// header.
-								fileName = Path.GetFileName(cd.FileName);
+								fileName = Path.GetFileName(cd.Filename);
 							}
 							string tempPath = Path.GetFullPath(Path.GetTempPath());
 							filePath = Path.GetFullPath(Path.Combine(tempPath, fileName));

@@ -29,7 +29,7 @@ namespace Project.Client.Connection
             if (outputCallback != null)
                 bc.OutputHandler += outputCallback;
 
-            bc.GenerateWWWRequest(bc.HandleSubmitBugReportResponse, responseCallback, null, WWWForm.ProgressKind.Download,
+            bc.GenerateWWWRequest(bc.HandleSubmitBugReportResponse, responseCallback, null, WWWForm.ProgressKind.Read,
                 new FormData("pn", projectName), new FormData("vn", versionName),
                 new FormData("at", CleanInputString(attempting, MaxLength_Attempting)),
                 new FormData("ex", CleanInputString(expecting, MaxLength_Expecting)),

@@ -19,7 +19,7 @@ namespace Project.Client.Connection
             if (outputCallback != null)
                 OutputHandler += outputCallback;
 
-            GenerateWWWRequest(HandleDonateResponse, responseCallback, null, WWWForm.ProgressKind.Download,
+            GenerateWWWRequest(HandleDonateResponse, responseCallback, null, WWWForm.ProgressKind.Read,
                 new FormData("pn", projectName), new FormData("vn", versionName));
         }
 

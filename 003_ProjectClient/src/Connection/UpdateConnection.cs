@@ -20,7 +20,7 @@ namespace Project.Client.Connection
             if (outputCallback != null)
                 OutputHandler += outputCallback;
 
-            GenerateWWWRequest(HandleCheckVersionResponse, responseCallback, null, WWWForm.ProgressKind.Download,
+            GenerateWWWRequest(HandleCheckVersionResponse, responseCallback, null, WWWForm.ProgressKind.Read,
                 new FormData("pn", projectName), new FormData("vn", versionName));
         }
 
