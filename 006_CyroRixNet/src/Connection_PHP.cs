@@ -132,6 +132,7 @@ namespace CyroRix.Net {
 				break;
 			case ResponseType.Failure:
 				success = false;
+				str = response.Response;
 				Output(string.Format("Connection Error: {0}", response.Response));
 				break;
 			}

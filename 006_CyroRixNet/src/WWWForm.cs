@@ -157,8 +157,11 @@ namespace CyroRix.Net {
 				int cb = 0;
 				// End the operation
 				using(Stream postStream = data.Request.EndGetRequestStream(a)) {
+					// .NET Core's request stream has no timeouts and throws when they are set.
+					if(postStream.CanTimeout) {
 					postStream.ReadTimeout = 600000;
 					postStream.WriteTimeout = 600000;
+					}
 
 					// The field query is deferred, so it is enumerated here against the current
 					// field dictionary.
