@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CyroRix.Logging;
-using CyroRix.Net.Connection_PHP;
+using CyroRix.Net;
 using CyroRix.WPF.CustomControls;
 using ChronoTrigger;
 using ChronoTrigger.Builders;

@@ -14,11 +14,19 @@ namespace Project.Client.WPF
 {
     public partial class UpdateDetected : Window
     {
-        public string UpdateURL, UpdateVersion;
+        public string UpdateURL;
 
         public UpdateDetected()
         {
             InitializeComponent();
+        }
+
+        public static readonly DependencyProperty UpdateVersionProperty =
+            DependencyProperty.Register("UpdateVersion", typeof(string), typeof(UpdateDetected), new UIPropertyMetadata(String.Empty));
+        public string UpdateVersion
+        {
+            get { return (string) GetValue(UpdateVersionProperty); }
+            set { SetValue(UpdateVersionProperty, value); }
         }
 
         public static readonly DependencyProperty ChangelogProperty =

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CTExplore
+{
+    public partial class App : Application
+    {
+    }
+}
