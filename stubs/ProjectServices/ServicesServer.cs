@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -139,7 +140,7 @@ namespace ProjectServices
         private static string[] ReadHead(Stream stream, out Dictionary<string, string> headers)
         {
             List<byte> head = new List<byte>();
-            while (head.Count < 4 || IndexOf(head.GetRange(head.Count - 4, 4).ToArray(), HeaderEnd, 0) < 0)
+            while (head.Count < 4 || !head.Skip(head.Count - 4).SequenceEqual(HeaderEnd))
             {
                 int b = stream.ReadByte();
                 if (b < 0) throw new EndOfStreamException("Connection closed inside the request head");
