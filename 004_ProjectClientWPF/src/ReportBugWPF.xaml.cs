@@ -23,11 +23,10 @@ namespace Project.Client.WPF
 
         private void Send_Click(object sender, RoutedEventArgs e)
         {
-            Connection_PHP.WWWOutputHandler output = _output;
-            output("Sending bug report");
+            _output("Sending bug report");
             BugReport.SendManualBugReport(AttemptingBox.Text, ExpectingBox.Text, ActuallyBox.Text,
-                success => output(success ? "Bug report sent, thank you" : "Bug report could not be sent"),
-                output);
+                success => _output(success ? "Bug report sent, thank you" : "Bug report could not be sent"),
+                _output);
             DialogResult = true;
         }
     }

@@ -58,7 +58,7 @@ namespace ChronoTrigger
             PatchEntry[] replacements = new PatchEntry[entries.Length];
             for (int i = 0; i < entries.Length; i++)
             {
-                progress((int)(((float)(i + 1) / entries.Length) * 100), entries[i].Path);
+                progress(ResourcesBin.Percent(i + 1, entries.Length), entries[i].Path);
                 replacements[i] = new PatchEntry(entries[i].Path, entries[i].SaveTo(patchDir));
             }
             return new Patch(replacements);

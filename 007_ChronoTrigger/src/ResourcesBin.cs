@@ -49,9 +49,17 @@ namespace ChronoTrigger
         {
             for (int i = 0; i < Entries.Length; i++)
             {
-                progress((int)(((float)(i + 1) / Entries.Length) * 100), new object[] { i + 1, Entries.Length });
+                progress(Percent(i + 1, Entries.Length), new object[] { i + 1, Entries.Length });
                 Entries[i].SaveTo(dir);
             }
+        }
+
+        /// <summary>
+        /// Progress after done of count items, 1 of 3 giving 33
+        /// </summary>
+        internal static int Percent(int done, int count)
+        {
+            return (int)(((float)done / count) * 100);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace ChronoTrigger.Builders
                 for (int i = 0; i < entries.Length; i++)
                 {
                     writer.Write(datas[i]);
-                    progress((int)(((float)(i + 1) / entries.Length) * 100));
+                    progress(ResourcesBin.Percent(i + 1, entries.Length));
                 }
             }
         }
