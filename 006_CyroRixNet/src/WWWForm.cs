@@ -159,8 +159,8 @@ namespace CyroRix.Net {
 				using(Stream postStream = data.Request.EndGetRequestStream(a)) {
 					// .NET Core's request stream has no timeouts and throws when they are set.
 					if(postStream.CanTimeout) {
-					postStream.ReadTimeout = 600000;
-					postStream.WriteTimeout = 600000;
+						postStream.ReadTimeout = 600000;
+						postStream.WriteTimeout = 600000;
 					}
 
 					// The field query is deferred, so it is enumerated here against the current
