@@ -3,7 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using CyroRix.Net;
 using Project.Client;
@@ -14,8 +16,8 @@ using Xunit;
 namespace CTExplore.Tests
 {
     /// <summary>
-    /// Starts the web services stand-in on a free port, points the default proxy at it and
-    /// initializes ProjectClient once, as MainWindow does
+    /// Starts the web services stand-in on a free port, points the default proxy at it, trusts its
+    /// certificate as the root for services.example and initializes ProjectClient once, as MainWindow does
     /// </summary>
     public class ServicesFixture : IDisposable
     {
@@ -28,6 +30,16 @@ namespace CTExplore.Tests
             Server = new ServicesServer(0, ReportsDir);
             Server.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Server.Port);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            {
+                using (X509Chain trust = new X509Chain())
+                {
+                    trust.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                    trust.ChainPolicy.CustomTrustStore.Add(Server.Certificate);
+                    return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None
+                        && trust.Build(new X509Certificate2(certificate));
+                }
+            };
 
             File.WriteAllText(LogFile, "[log] Initializing\r\n");
             ProjectClient.Init("CT_Explore", "1.4", m => { }, () => new[] { LogFile });
@@ -71,7 +83,7 @@ namespace CTExplore.Tests
             Assert.True(args.Success, args.Error);
             Assert.True(args.Outdated);
             Assert.Equal("1.5", args.ServerVersion);
-            Assert.Equal("http://services.example/files/CTExplore_1.5.zip", args.UpdateUrl);
+            Assert.Equal("https://services.example/files/CTExplore_1.5.zip", args.UpdateUrl);
             Assert.StartsWith("1.5\n- ", args.Changelog);
         }
 
@@ -136,7 +148,7 @@ namespace CTExplore.Tests
             var answer = new TaskCompletionSource<WWWFormPostResponse>();
             var form = new WWWForm();
             form.AddField("pn", "CT_Explore");
-            form.SendPost("http://services.example/files/CTExplore_1.5.zip", answer.SetResult);
+            form.SendPost("https://services.example/files/CTExplore_1.5.zip", answer.SetResult);
 
             WWWFormPostResponse response = Wait(answer);
             Assert.Equal(ResponseType.File, response.Result);

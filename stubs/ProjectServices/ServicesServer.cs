@@ -1,14 +1,19 @@
-// Stand-in for the project's web services at http://services.example/projects/ (update.php,
+// Stand-in for the project's web services at https://services.example/projects/ (update.php,
 // bugreport.php, donate.php) and the update files their answers link to, which can't be had here.
 // It is not the real server: a small HTTP server on 127.0.0.1 that clients reach through their HTTP
-// proxy setting. It answers from projects.json beside it, serves files/ under /files/NAME and stores
-// each bug report in a folder of its own.
+// proxy setting; HTTPS comes as a CONNECT tunnel, inside which it answers with a self-signed
+// certificate for services.example (services.example.pfx beside it, made on first start). It answers
+// the scripts over HTTPS only, from projects.json beside it, serves files/ under /files/NAME and
+// stores each bug report in a folder of its own.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -34,6 +39,11 @@ namespace ProjectServices
         private readonly string _reportsDir;
         private int _reportCount;
 
+        /// <summary>
+        /// The certificate it shows for services.example; clients must trust it
+        /// </summary>
+        public readonly X509Certificate2 Certificate;
+
         public ServicesServer(int port, string reportsDir)
         {
             _projects = JsonSerializer.Deserialize<Dictionary<string, ProjectInfo>>(
@@ -41,6 +51,21 @@ namespace ProjectServices
             _filesDir = Path.Combine(AppContext.BaseDirectory, "files");
             _reportsDir = reportsDir;
             _listener = new TcpListener(IPAddress.Loopback, port);
+
+            string pfxPath = Path.Combine(AppContext.BaseDirectory, "services.example.pfx");
+            if (!File.Exists(pfxPath))
+            {
+                using (RSA key = RSA.Create(2048))
+                {
+                    CertificateRequest request = new CertificateRequest("CN=services.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+                    names.AddDnsName("services.example");
+                    request.CertificateExtensions.Add(names.Build());
+                    using (X509Certificate2 made = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5)))
+                        File.WriteAllBytes(pfxPath, made.Export(X509ContentType.Pfx));
+                }
+            }
+            Certificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
         }
 
         public int Port
@@ -78,14 +103,23 @@ namespace ProjectServices
         private void Serve(TcpClient client)
         {
             using (client)
-            using (NetworkStream stream = client.GetStream())
+            using (NetworkStream network = client.GetStream())
             {
+                Stream stream = network;
                 string status = "200 OK", contentType = "text/plain; charset=utf-8", disposition = null;
                 byte[] body;
                 try
                 {
                     // Proxied requests name the whole URL, direct ones only the path.
                     string[] requestLine = ReadHead(stream, out Dictionary<string, string> headers);
+                    if (requestLine[0] == "CONNECT")
+                    {
+                        network.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n"));
+                        SslStream tls = new SslStream(network);
+                        tls.AuthenticateAsServer(Certificate);
+                        stream = tls;
+                        requestLine = ReadHead(stream, out headers);
+                    }
                     Uri url;
                     string path = Uri.TryCreate(requestLine[1], UriKind.Absolute, out url) ? url.AbsolutePath : requestLine[1].Split('?')[0];
                     string length;
@@ -98,6 +132,11 @@ namespace ProjectServices
                         body = File.ReadAllBytes(Path.Combine(_filesDir, fileName));
                         contentType = "application/octet-stream";
                         disposition = string.Format("attachment; filename=\"{0}\"", fileName);
+                    }
+                    else if (fileName == null && path.StartsWith("/projects/") && !(stream is SslStream))
+                    {
+                        status = "403 Forbidden";
+                        body = Encoding.UTF8.GetBytes("The services answer over HTTPS only");
                     }
                     else if (fileName == null && requestLine[0] == "POST" && path.StartsWith("/projects/"))
                     {
@@ -126,6 +165,7 @@ namespace ProjectServices
                 {
                     stream.Write(Encoding.ASCII.GetBytes(head.ToString()));
                     stream.Write(body);
+                    stream.Dispose();
                 }
                 catch (IOException)
                 {

@@ -8,7 +8,7 @@ namespace Project.Client.Connection
 {
     public class BugReportConnection : Connection_PHP
     {
-        private const string _connectionUrl = "http://services.example/projects/bugreport.php";
+        private const string _connectionUrl = "https://services.example/projects/bugreport.php";
         private const int MaxLength_Attempting = 1000;
         private const int MaxLength_Expecting = 1000;
         private const int MaxLength_Actually = 1000;
@@ -26,6 +26,7 @@ namespace Project.Client.Connection
         {
             string tempCompressPath = CompressFiles(attachFilePaths);
             BugReportConnection bc = new BugReportConnection();
+            bc._tempCompressPath = tempCompressPath;
             if (outputCallback != null)
                 bc.OutputHandler += outputCallback;
 
@@ -41,29 +42,37 @@ namespace Project.Client.Connection
         {
             byte[] buffer = new byte[4096];            
             string tempAttachPath = Path.GetTempFileName();
-            using (FileStream tempAttachStream = File.OpenWrite(tempAttachPath))
-            using (ZipOutputStream tempAttach = new ZipOutputStream(tempAttachStream))
+            try
             {
-                tempAttach.SetLevel(3);
-                foreach (string path in attachFilePaths)
+                using (FileStream tempAttachStream = File.OpenWrite(tempAttachPath))
+                using (ZipOutputStream tempAttach = new ZipOutputStream(tempAttachStream))
                 {
-                    using (FileStream fileToZip = File.OpenRead(path))
+                    tempAttach.SetLevel(3);
+                    foreach (string path in attachFilePaths)
                     {
-                        ZipEntry entry = new ZipEntry(ZipEntry.CleanName(Path.GetFileName(path)))
+                        using (FileStream fileToZip = File.OpenRead(path))
                         {
-                            Size = fileToZip.Length
-                        };
+                            ZipEntry entry = new ZipEntry(ZipEntry.CleanName(Path.GetFileName(path)))
+                            {
+                                Size = fileToZip.Length
+                            };
 
-                        tempAttach.PutNextEntry(entry);
+                            tempAttach.PutNextEntry(entry);
 
-                        int count = fileToZip.Read(buffer, 0, buffer.Length);
-                        while (count > 0)
-                        {
-                            tempAttach.Write(buffer, 0, count);
-                            count = fileToZip.Read(buffer, 0, buffer.Length);
+                            int count = fileToZip.Read(buffer, 0, buffer.Length);
+                            while (count > 0)
+                            {
+                                tempAttach.Write(buffer, 0, count);
+                                count = fileToZip.Read(buffer, 0, buffer.Length);
+                            }
                         }
                     }
                 }
+            }
+            catch
+            {
+                File.Delete(tempAttachPath);
+                throw;
             }
 
             return tempAttachPath;
@@ -81,8 +90,10 @@ namespace Project.Client.Connection
             return str;
         }
 
+        private string _tempCompressPath;
         private void HandleSubmitBugReportResponse(bool success, string response, object arg)
         {
+            File.Delete(_tempCompressPath);
             BugReportResponseHandler cb = arg as BugReportResponseHandler;
             if (cb != null) cb(success);
         }

@@ -4,7 +4,7 @@ namespace Project.Client.Connection
 {
     public class DonateConnection : Connection_PHP
     {
-        private const string _connectionUrl = "http://services.example/projects/donate.php";
+        private const string _connectionUrl = "https://services.example/projects/donate.php";
 
         protected override string ConnectionUrl
         {

@@ -5,7 +5,7 @@ namespace Project.Client.Connection
 {
     public class UpdateConnection : Connection_PHP
     {
-        private const string _connectionUrl = "http://services.example/projects/update.php";
+        private const string _connectionUrl = "https://services.example/projects/update.php";
 
         protected override string ConnectionUrl
         {
@@ -28,7 +28,12 @@ namespace Project.Client.Connection
         {
             VersionResponseHandler cb = arg as VersionResponseHandler;
             UpdateResponseArgs ret = new UpdateResponseArgs(success);
-            if (success)
+            if (success && response.Length == 0)
+            {
+                ret.Success = false;
+                ret.Error = "Invalid Content Data";
+            }
+            else if (success)
             {
                 string p1 = response[0].ToString();
                 ret.Outdated = p1 == "1";
