@@ -408,6 +408,7 @@ namespace CTExplore
                 // close the archive.
                 _binWatcher.EnableRaisingEvents = false;
 
+                bool errors = false;
                 ProgressDialog.Execute(this, (s, a) =>
                 {
                     string outDir = Path.GetDirectoryName(_config.OpenFile);
@@ -421,7 +422,6 @@ namespace CTExplore
                     do { outPath = Path.Combine(outDir, fileName + string.Format("_{0}", i) + fileExt); i++; }
                     while (File.Exists(outPath));
 
-                    bool errors = false;
                     try {
                         // OpenWrite does not truncate, but outPath was just checked not to exist,
                         // so no stale bytes can follow the serialized data.
@@ -430,6 +430,7 @@ namespace CTExplore
                         }
                     } catch {
                         errors = true;
+                        File.Delete(outPath);
                     }
 
                     if (!errors)
@@ -463,8 +464,12 @@ namespace CTExplore
                 }, "Saving resources.bin", "{0}", true);
 
                 // Reopening rebuilds the view and gives a fresh builder from the saved file, so
-                // the replacements now live in the archive rather than in the builder.
-                AttemptOpenFile(_config.OpenFile);
+                // the replacements now live in the archive rather than in the builder. After an
+                // error the archive is unchanged and is not reopened, so its replacements stay.
+                if (!errors)
+                {
+                    AttemptOpenFile(_config.OpenFile);
+                }
                 _binWatcher.EnableRaisingEvents = true;
             }
             catch(Exception ex)
@@ -782,7 +787,7 @@ namespace CTExplore
         private bool AskUserForOutputDirectory()
         {
             // This returns true only when a non-empty path different from the saved one was
-            // chosen. The config keeps its old path when the dialog is cancelled.
+            // chosen. The config and the shown path keep the old path when the dialog is cancelled.
             bool configChanged = false;
             string selPath = AskUserForDirectory("Select your output directory");
 
@@ -793,7 +798,7 @@ namespace CTExplore
                 configChanged = true;
             }
 
-            this.SelectedOutputPath = selPath;
+            this.SelectedOutputPath = _config.OutputPath;
             return configChanged;
         }
 
