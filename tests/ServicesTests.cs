@@ -142,6 +142,37 @@ namespace CTExplore.Tests
             Assert.Equal("https://donate.example/ct_explore", Wait(answer));
         }
 
+        /// <summary>
+        /// Posts pn and vn to donate.php, as DonateConnection does, with the files named
+        /// </summary>
+        private class DonateForm : Connection_PHP
+        {
+            protected override string ConnectionUrl
+            {
+                get { return "https://services.example/projects/donate.php"; }
+            }
+
+            public void Post(TaskCompletionSource<string> answer, params string[] filePaths)
+            {
+                GenerateWWWRequest((success, response, arg) => answer.SetResult(success ? response : null), null, null,
+                    WWWForm.ProgressKind.None, filePaths.Select(f => new FormData(f))
+                        .Concat(new[] { new FormData("pn", "CT_Explore"), new FormData("vn", "1.4") }).ToArray());
+            }
+        }
+
+        [Fact]
+        public void GenerateWWWRequest_WithMissingFile_FailsAndLeavesConnectionUsable()
+        {
+            var connection = new DonateForm();
+            var failed = new TaskCompletionSource<string>();
+            connection.Post(failed, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            Assert.Null(Wait(failed));
+
+            var answer = new TaskCompletionSource<string>();
+            connection.Post(answer);
+            Assert.Equal("https://donate.example/ct_explore", Wait(answer));
+        }
+
         [Fact]
         public void PostToUpdateLink_SavesFileInTempUnderContentDispositionName()
         {

@@ -40,6 +40,14 @@ namespace CyroRix.Net {
 			// The worker only builds the form and starts the async post, so the busy flag stays
 			// set until HandlePostComplete runs.
 			worker.DoWork += Worker_DoWork;
+			// A failure while building or starting the post ends the request as a failed post.
+			worker.RunWorkerCompleted += (s, e) => {
+				if(e.Error != null)
+					HandlePostComplete(new WWWFormPostResponse {
+						Result = ResponseType.Failure, Response = e.Error.Message,
+						Arg = new WWWFormPostResultArg { CompleteHandler = completeHandler, Arg = arg }
+					});
+			};
 			worker.RunWorkerAsync(args);
 		}
 

@@ -61,8 +61,9 @@ namespace CyroRix.Net {
 			byte[] rndTrailer = Encoding.ASCII.GetBytes("\r\n--" + rndBoundaryString + "--\r\n");
 
 			var calculatedFields
-				= from kvp in _fields
-				select Encoding.UTF8.GetBytes(string.Format(FieldHeaderFormat, kvp.Key, kvp.Value));
+				= (from kvp in _fields
+				select Encoding.UTF8.GetBytes(string.Format(FieldHeaderFormat, kvp.Key, kvp.Value)))
+					.ToArray();
 
 			// File parts are named "file0", "file1", ... in the order they were added.
 			var calculatedFileHeaders
@@ -163,8 +164,7 @@ namespace CyroRix.Net {
 						postStream.WriteTimeout = 600000;
 					}
 
-					// The field query is deferred, so it is enumerated here against the current
-					// field dictionary.
+					// The fields were encoded in SendPost; fields added since are not sent.
 					foreach(byte[] byteArr in data.CalculatedFields) {
 						postStream.Write(data.BoundaryBytes, 0, data.BoundaryBytes.Length);
 						cb += data.BoundaryBytes.Length;
@@ -175,9 +175,8 @@ namespace CyroRix.Net {
 					postStream.Write(data.BoundaryBytes, 0, data.BoundaryBytes.Length);
 					cb += data.BoundaryBytes.Length;
 
-					// Files are read from the live list, so files added after SendPost change what
-					// is sent.
-					for(int i=0; i<_files.Count; ++i) {
+					// Only the files counted in SendPost are sent; files added since are not.
+					for(int i=0; i<data.CalculatedFileHeaders.Length; ++i) {
 						string filePath = _files[i];
 						byte[] byteArr = data.CalculatedFileHeaders[i];
 						postStream.Write(data.BoundaryBytes, 0, data.BoundaryBytes.Length);
@@ -277,7 +276,8 @@ namespace CyroRix.Net {
 										while((size = reader.Read(buffer, 0, buffer.Length)) != 0) {
 											file.Write(buffer, 0, size);
 											cb += size;
-											if(data.ProgressMethod == ProgressKind.Read && data.ProgressHandler != null)
+											// With no content length (-1) the fraction is unknown and is not reported.
+											if(data.ProgressMethod == ProgressKind.Read && data.ProgressHandler != null && response.ContentLength > 0)
 												data.ProgressHandler(cb / (float)response.ContentLength, "Downloading...");
 										}
 									}
