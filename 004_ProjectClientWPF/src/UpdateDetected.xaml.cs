@@ -83,8 +83,12 @@ namespace Project.Client.WPF
                 while ((readBytesCount = httpStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     fileStream.Write(buffer, 0, readBytesCount);
-                    var percentage = (int) Math.Ceiling((float)fileStream.Length/(float) responseStream.ContentLength*100);
-                    backgroundWorker.ReportProgress(percentage);
+                    // With no content length (-1) the percentage is unknown and is not reported.
+                    if (responseStream.ContentLength > 0)
+                    {
+                        var percentage = (int) Math.Ceiling((float)fileStream.Length/(float) responseStream.ContentLength*100);
+                        backgroundWorker.ReportProgress(percentage);
+                    }
                 }
             }
             Process.Start("explorer.exe", "/select," + path);
