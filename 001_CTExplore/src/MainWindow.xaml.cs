@@ -541,8 +541,8 @@ namespace CTExplore
         private void CommandBinding_Extract_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             this.CheckForBinFileChanges();
-            List<ArchiveViewEntry> selections = ((EntryListBox.SelectedItems as IEnumerable<object>)
-                .Cast<ArchiveViewEntry>()).ToList();
+            List<ArchiveViewEntry> selections = EntryListBox.SelectedItems
+                .Cast<ArchiveViewEntry>().ToList();
             // If no output directory is set the user is asked. The check is repeated because a
             // cancelled dialog leaves the path empty, and then nothing is extracted.
             if (string.IsNullOrWhiteSpace(this.SelectedOutputPath))
@@ -580,11 +580,10 @@ namespace CTExplore
         private void CommandBinding_ExtractAll_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             this.CheckForBinFileChanges();
-            var _this = this.Archive;
 
             // With no archive or an empty one there is nothing to extract, so no directory prompt
             // appears.
-            if (_this == null || _this.Entries.Length == 0)
+            if (this.Archive == null || this.Archive.Entries.Length == 0)
             {
                 return;
             }
@@ -660,15 +659,15 @@ namespace CTExplore
                     // ArchiveViewEntry is a DependencyObject bound to that thread. The patch is
                     // read on the worker, but the changes are applied through the dispatcher.
                     this.Dispatcher.Invoke(new Action(() => {
-                        foreach (PatchEntry ipsEntry in patch.Replacements)
+                        foreach (PatchEntry patchEntry in patch.Replacements)
                         {
                             // Patch entries are set from a file path, while the drop and Replace
                             // handlers pass bytes already read.
-                            _archiveBuilder.Set(ipsEntry.CTPath, ipsEntry.FilePath);
+                            _archiveBuilder.Set(patchEntry.CTPath, patchEntry.FilePath);
 
                             foreach (ArchiveViewEntry entry in this.ArchiveView)
                             {
-                                if (entry.Model.Path == ipsEntry.CTPath)
+                                if (entry.Model.Path == patchEntry.CTPath)
                                 {
                                     entry.IsOverridden = true;
                                 }
@@ -779,7 +778,7 @@ namespace CTExplore
         }
 
 
-        #endregion Control Event Handlers
+        #endregion Window and Control Event Handlers
 
         /// <summary>
         /// Asks the user via a dialog box for an output directory
@@ -892,7 +891,7 @@ namespace CTExplore
         }
 
         /// <summary>
-        /// Opens an archve from given path
+        /// Opens an archive from given path
         /// </summary>
         /// <param name="path">The path to a resources.bin file</param>
         private void OpenArchive(string path)
