@@ -57,9 +57,9 @@ namespace Project.Client.WPF
             var backgroundWorker = obj as BackgroundWorker;
 
             var fileName = Path.GetFileName(UpdateURL);
-            var qstnMarkPos = fileName.IndexOf('?');
-            if (qstnMarkPos != -1)
-                fileName = fileName.Substring(0, qstnMarkPos);
+            var questionMarkPos = fileName.IndexOf('?');
+            if (questionMarkPos != -1)
+                fileName = fileName.Substring(0, questionMarkPos);
 
             var path = Path.Combine(Path.GetTempPath(), fileName);
             var fileNameWithoutExt = Uri.UnescapeDataString(Path.GetFileNameWithoutExtension(fileName));
@@ -75,8 +75,8 @@ namespace Project.Client.WPF
             var buffer = new byte[bufferSize];
 
             var webRequest = WebRequest.Create(UpdateURL);
-            using (var responseStream = webRequest.GetResponse())
-            using (var httpStream = responseStream.GetResponseStream())
+            using (var response = webRequest.GetResponse())
+            using (var httpStream = response.GetResponseStream())
             using (var fileStream = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
             {
                 int readBytesCount;
@@ -84,9 +84,9 @@ namespace Project.Client.WPF
                 {
                     fileStream.Write(buffer, 0, readBytesCount);
                     // With no content length (-1) the percentage is unknown and is not reported.
-                    if (responseStream.ContentLength > 0)
+                    if (response.ContentLength > 0)
                     {
-                        var percentage = (int) Math.Ceiling((float)fileStream.Length/(float) responseStream.ContentLength*100);
+                        var percentage = (int) Math.Ceiling((float)fileStream.Length/response.ContentLength*100);
                         backgroundWorker.ReportProgress(percentage);
                     }
                 }
