@@ -39,7 +39,6 @@
              Group typeGroup = m.Groups[1];
              Group paramNamesGroup = m.Groups[2];
              Group paramValuesGroup = m.Groups[3];
-             Int32 groupCount = m.Groups.Count;
 
              Int32 paramCount = paramNamesGroup.Captures.Count;
 

@@ -56,9 +56,9 @@ namespace CyroRix.Net {
 
 			// The boundary comes from the clock ticks in hex, so it changes between posts but is
 			// not random.
-			string rndBoundaryString = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-			byte[] rndBoundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + rndBoundaryString + "\r\n");
-			byte[] rndTrailer = Encoding.ASCII.GetBytes("\r\n--" + rndBoundaryString + "--\r\n");
+			string boundaryString = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+			byte[] boundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundaryString + "\r\n");
+			byte[] trailer = Encoding.ASCII.GetBytes("\r\n--" + boundaryString + "--\r\n");
 
 			var calculatedFields
 				= (from kvp in _fields
@@ -67,7 +67,7 @@ namespace CyroRix.Net {
 
 			// File parts are named "file0", "file1", ... in the order they were added.
 			var calculatedFileHeaders
-				= (from f in _files select f)
+				= _files
 					.Select( (f, i) => Encoding.UTF8.GetBytes(string.Format(FileHeaderFormat, "file"+i, Path.GetFileName(f), "application/octet-stream")) )
 					.ToArray();
 
@@ -75,14 +75,14 @@ namespace CyroRix.Net {
 			// each field costs one boundary plus its encoded header and value.
 			long length = 0;
 			foreach(var byteArr in calculatedFields) {
-				length += rndBoundaryBytes.Length + byteArr.Length;
+				length += boundaryBytes.Length + byteArr.Length;
 			}
 
 			// An extra boundary is counted once between fields and files, matching the lone write
 			// in WriteToStreamCallback.
-			length += rndBoundaryBytes.Length; // boundary for first file
+			length += boundaryBytes.Length; // boundary for first file
 			foreach(var byteArr in calculatedFileHeaders) {
-				length += rndBoundaryBytes.Length + byteArr.Length;
+				length += boundaryBytes.Length + byteArr.Length;
 			}
 
 			foreach(string file in _files) {
@@ -91,11 +91,11 @@ namespace CyroRix.Net {
 				length += (new FileInfo(file).Length);
 			}
 
-			length += rndTrailer.Length;
+			length += trailer.Length;
 
 			HttpWebRequest wreq = (HttpWebRequest)WebRequest.Create(url);
 			wreq.Method="POST";
-			wreq.ContentType = "multipart/form-data; boundary=" + rndBoundaryString;
+			wreq.ContentType = "multipart/form-data; boundary=" + boundaryString;
 			wreq.KeepAlive = false;
 			wreq.Credentials = CredentialCache.DefaultCredentials;
 			wreq.ContentLength = length;
@@ -106,7 +106,6 @@ namespace CyroRix.Net {
 			wreq.ServicePoint.ConnectionLimit = 24;
 
 			if(_files.Count != 0) {
-				wreq.AllowWriteStreamBuffering = false;
 				// Ten minutes, only when files are attached.
 				wreq.Timeout = 600000; // ten minute timeout, ya slow as hell
 				wreq.ReadWriteTimeout = 600000;
@@ -114,11 +113,11 @@ namespace CyroRix.Net {
 
 			// build the result data first and cache locally, because we don't
 			// want our post data being affected if the client changes file data
-			// or adds new fields before theasync handlers complete
+			// or adds new fields before the async handlers complete
 
 			var asyncData = new AsyncWriteData {
-				BoundaryBytes = rndBoundaryBytes,
-				Trailer = rndTrailer,
+				BoundaryBytes = boundaryBytes,
+				Trailer = trailer,
 				Request = wreq,
 				CalculatedFields = calculatedFields,
 				CalculatedFileHeaders = calculatedFileHeaders,
