@@ -38,7 +38,7 @@ namespace CyroRix.Core.Extensions {
             return encoding.GetString( strBytes.ToArray() );
         }
         /// <summary>
-        /// Aligns stream position to the given number of byts, (i.e. align to 4 for dwords, 2 for words) etc.
+        /// Aligns stream position to the given number of bytes, (i.e. align to 4 for dwords, 2 for words) etc.
         /// </summary>
         public static void AlignTo( this BinaryReader reader, int alignTo ) {
             long pos = reader.BaseStream.Position;

@@ -35,8 +35,7 @@ namespace Project.Client.Connection
             }
             else if (success)
             {
-                string p1 = response[0].ToString();
-                ret.Outdated = p1 == "1";
+                ret.Outdated = response[0] == '1';
                 if (ret.Outdated)
                 {
                     string srv = response.Substring(1);
